@@ -40,6 +40,79 @@ public class SetupTests : IDisposable
             Assert.Equal("Setup - BRIRIRIO SolidWorks Add-in", RunMainAndClose());
         }
 
+        [Fact]
+        public void Install_PlacesFilesAndRegistersTheAddIn()
+        {
+            string dir = Path.Combine(Root, "install", "Add-in");
+            Install(dir);
+
+            string dll = Path.Combine(dir, "BriririoSolidWorksAddin.dll");
+            string setupExe = Path.Combine(dir, "BRIRIRIO-SolidWorks-Addin-Setup.exe");
+            Assert.True(File.Exists(dll));
+            Assert.True(File.Exists(Path.Combine(dir, "Newtonsoft.Json.dll")));
+            Assert.True(File.Exists(setupExe));
+            using (var key = Registry.ClassesRoot.OpenSubKey($@"CLSID\{Clsid}\InprocServer32"))
+                Assert.Equal(new Uri(dll).AbsoluteUri, key.GetValue("CodeBase"));
+            using (var key = Registry.CurrentUser.OpenSubKey(@"Software\SolidWorks\AddInsStartup\" + Clsid))
+                Assert.Equal(1, key.GetValue(null));
+            using (var key = Registry.LocalMachine.OpenSubKey(UninstallKeyPath))
+            {
+                Assert.Equal(dir, key.GetValue("InstallLocation"));
+                Assert.Equal($"\"{setupExe}\" /uninstall", key.GetValue("UninstallString"));
+            }
+        }
+
+        [Fact]
+        public void Install_RemovesTheEarlierInstallRecordedInTheUninstallEntry()
+        {
+            string earlier = Path.Combine(Root, "earlier", "Add-in");
+            string later = Path.Combine(Root, "later", "Add-in");
+            Install(earlier);
+            Install(later);
+
+            Assert.False(Directory.Exists(earlier));
+            Assert.True(File.Exists(Path.Combine(later, "BriririoSolidWorksAddin.dll")));
+        }
+
+        [Fact]
+        public void Install_WithoutAFolder_LogsAnErrorAndOffersRetry()
+        {
+            var form = Show(new SetupForm(false));
+            Click(form, "Next");
+            Find<TextBox>(form, t => true).Text = "";
+            Click(form, "Install");
+
+            WaitFor(() => Find<Button>(form, b => b.Text == "Retry" && b.Enabled) != null);
+            Assert.Contains("ERROR", Find<RichTextBox>(form, r => true).Text);
+
+            string dir = Path.Combine(Root, "retry", "Add-in");
+            Find<TextBox>(form, t => true).Text = dir;
+            Click(form, "Retry");
+            WaitFor(() => Find<Label>(form, l => l.Text == "Installation Complete!") != null);
+            Assert.True(File.Exists(Path.Combine(dir, "BriririoSolidWorksAddin.dll")));
+        }
+
+        [Fact]
+        public void Uninstall_ClosesSolidWorksAndRemovesTheInstall()
+        {
+            string dir = Path.Combine(Root, "uninstall", "Add-in");
+            Install(dir);
+            string sldworks = Path.Combine(Root, "SLDWORKS");
+            File.Copy("/bin/sleep", sldworks, true);
+            using var solidWorks = Process.Start(sldworks, "60");
+
+            var form = Show(new SetupForm(true));
+            Click(form, "Uninstall");
+            form.Close();
+            Assert.True(form.Visible);
+
+            WaitFor(() => Find<Label>(form, l => l.Text == "Uninstall Complete") != null);
+            Assert.True(solidWorks.WaitForExit(5000));
+            Assert.False(Directory.Exists(dir));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey($@"CLSID\{Clsid}"));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallKeyPath));
+        }
+
         static string RunMainAndClose(params string[] args)
         {
             string title = null;
@@ -54,6 +127,36 @@ public class SetupTests : IDisposable
             Application.Idle += onIdle;
             Program.Main(args);
             return title;
+        }
+
+        static void Install(string dir)
+        {
+            using var form = Show(new SetupForm(false));
+            Click(form, "Next");
+            Find<TextBox>(form, t => true).Text = dir;
+            Click(form, "Install");
+            WaitFor(() => Find<Label>(form, l => l.Text == "Installation Complete!") != null);
+        }
+
+        static SetupForm Show(SetupForm form)
+        {
+            form.Show();
+            Application.DoEvents();
+            return form;
+        }
+
+        static void Click(Control form, string text) =>
+            Find<Button>(form, b => b.Text == text && b.Visible).PerformClick();
+
+        static T Find<T>(Control parent, Func<T, bool> match) where T : Control
+        {
+            foreach (Control child in parent.Controls)
+            {
+                if (child is T found && match(found)) return found;
+                T inner = Find(child, match);
+                if (inner != null) return inner;
+            }
+            return null;
         }
 
         /// <summary>Pumps messages, so the wizard's awaits resume, until the condition holds.</summary>
