@@ -301,9 +301,9 @@ public class SetupForm : Form
         private void PositionBottomButtons()
         {
             int buttonsWidth = _buttonPanel.ClientSize.Width;
-            // Cancel sits just right of the side panel, because the docked button panel spans the
-            // whole form width beneath it.
-            _cancelButton.Location = new Point(SidePanelWidth + 16, 16);
+            // Cancel sits just right of the side panel: the side panel is docked first and runs the
+            // full height, so the docked button panel starts at its right edge.
+            _cancelButton.Location = new Point(16, 16);
             _nextButton.Location = new Point(buttonsWidth - _nextButton.Width - 16, 16);
             // Back sits to the left of Next, ContentLeft (24) pixels from the right edge plus
             // Next's width.

@@ -41,6 +41,20 @@ public class SetupTests : IDisposable
         }
 
         [Fact]
+        public void LocationPage_BackSitsBesideCancelAndReturnsToWelcome()
+        {
+            var form = Show(new SetupForm(false));
+            Click(form, "Next");
+            Button back = Find<Button>(form, b => b.Text == "Back");
+            Button cancel = Find<Button>(form, b => b.Text == "Cancel");
+            Assert.True(back.Visible);
+            Assert.False(back.Bounds.IntersectsWith(cancel.Bounds));
+
+            back.PerformClick();
+            Assert.True(Find<Label>(form, l => l.Text == "Welcome").Visible);
+        }
+
+        [Fact]
         public void Install_PlacesFilesAndRegistersTheAddIn()
         {
             string dir = Path.Combine(Root, "install", "Add-in");
