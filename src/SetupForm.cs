@@ -602,14 +602,14 @@ public class SetupForm : Form
 
                     // The chosen folder itself is never deleted, only unregistered. The extraction
                     // below overwrites its files with FileMode.Create. Other folders in the list
-                    // are removed entirely.
+                    // lose the installed files, and the folder too once nothing else is left.
                     if (!string.Equals(dir, _installDir, StringComparison.OrdinalIgnoreCase)
                         && Directory.Exists(dir))
                     {
                         try
                         {
-                            Directory.Delete(dir, true);
-                            Log($"Removed the old folder {dir}.");
+                            RemoveInstalledFiles(dir);
+                            Log($"Removed the old files in {dir}.");
                         }
                         catch (Exception ex)
                         {
@@ -764,8 +764,8 @@ public class SetupForm : Form
 
         /// <summary>
         /// Continues past most failures. Unregistering is quiet, a failed folder delete only logs a
-        /// warning, and registry removal swallows errors, so only unexpected exceptions prevent
-        /// reaching step 2.
+        /// warning, and registry removal swallows errors, so only a refusal to close SolidWorks or
+        /// an unexpected exception prevents reaching step 2; the Next button then turns into Retry.
         /// </summary>
         private async void RunUninstall()
         {
@@ -780,6 +780,16 @@ public class SetupForm : Form
                 // Kill SolidWorks
                 if (IsSolidWorksRunning())
                 {
+                    var result = MessageBox.Show(
+                        "SolidWorks must be closed before uninstalling.\nClose it now?",
+                        "SolidWorks Running",
+                        MessageBoxButtons.YesNo,
+                        MessageBoxIcon.Warning);
+                    if (result != DialogResult.Yes)
+                    {
+                        Log("Uninstall cancelled — SolidWorks must be closed.", ErrorRed);
+                        return;
+                    }
                     Log("Closing SolidWorks...");
                     KillSolidWorks();
                     await Task.Delay(3000);
@@ -804,7 +814,7 @@ public class SetupForm : Form
                     Log($"Removing files from {_installDir}...");
                     try
                     {
-                        Directory.Delete(_installDir, true);
+                        RemoveInstalledFiles(_installDir);
                         Log("Files removed.", SuccessGreen);
                     }
                     catch (Exception ex)
@@ -850,7 +860,11 @@ public class SetupForm : Form
                 }
                 else
                 {
+                    _nextButton.Text = "Retry";
                     _nextButton.Enabled = true;
+                    _nextButton.Click -= NextButton_Click;
+                    _nextButton.Click -= RetryButton_Click;
+                    _nextButton.Click += RetryButton_Click;
                     _cancelButton.Visible = true;
                 }
             }
@@ -871,6 +885,19 @@ public class SetupForm : Form
             _logBox.SelectionColor = color ?? SubtleGray;
             _logBox.AppendText(message + "\n");
             _logBox.ScrollToCaret();
+        }
+
+        /// <summary>
+        /// Deletes the files the installer puts in <paramref name="dir"/>, then the folder itself
+        /// only when nothing else is left in it, so files the user keeps there stay.
+        /// </summary>
+        private static void RemoveInstalledFiles(string dir)
+        {
+            foreach (string name in EmbeddedDlls)
+                File.Delete(Path.Combine(dir, name));
+            File.Delete(Path.Combine(dir, "BRIRIRIO-SolidWorks-Addin-Setup.exe"));
+            if (Directory.GetFileSystemEntries(dir).Length == 0)
+                Directory.Delete(dir);
         }
 
         private bool IsSolidWorksRunning()

@@ -107,22 +107,35 @@ public class SetupTests : IDisposable
         }
 
         [Fact]
-        public void Uninstall_ClosesSolidWorksAndRemovesTheInstall()
+        public void Uninstall_AsksBeforeClosingSolidWorksAndKeepsTheUsersFiles()
         {
-            string dir = Path.Combine(Root, "uninstall", "Add-in");
+            string dir = Path.Combine(Root, "uninstall", "Tools");
+            Directory.CreateDirectory(dir);
+            string notes = Path.Combine(dir, "notes.txt");
+            File.WriteAllText(notes, "kept");
             Install(dir);
             string sldworks = Path.Combine(Root, "SLDWORKS");
             File.Copy("/bin/sleep", sldworks, true);
             using var solidWorks = Process.Start(sldworks, "60");
 
+            using (var refused = Show(new SetupForm(true)))
+            {
+                Answer("No");
+                Click(refused, "Uninstall");
+                WaitFor(() => Find<RichTextBox>(refused, r => r.Text.Contains("cancelled")) != null);
+                Assert.False(solidWorks.HasExited);
+            }
+
             var form = Show(new SetupForm(true));
+            Answer("Yes");
             Click(form, "Uninstall");
             form.Close();
             Assert.True(form.Visible);
 
             WaitFor(() => Find<Label>(form, l => l.Text == "Uninstall Complete") != null);
             Assert.True(solidWorks.WaitForExit(5000));
-            Assert.False(Directory.Exists(dir));
+            Assert.False(File.Exists(Path.Combine(dir, "BriririoSolidWorksAddin.dll")));
+            Assert.True(File.Exists(notes));
             Assert.Null(Registry.ClassesRoot.OpenSubKey($@"CLSID\{Clsid}"));
             Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallKeyPath));
         }
@@ -150,6 +163,23 @@ public class SetupTests : IDisposable
             Find<TextBox>(form, t => true).Text = dir;
             Click(form, "Install");
             WaitFor(() => Find<Label>(form, l => l.Text == "Installation Complete!") != null);
+        }
+
+        /// <summary>Clicks the button of this text in the next message box that opens.</summary>
+        static void Answer(string text)
+        {
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form box in Application.OpenForms)
+                {
+                    if (box is SetupForm || Find<Button>(box, b => b.Text == text) is not Button button) continue;
+                    timer.Dispose();
+                    button.PerformClick();
+                    return;
+                }
+            };
+            timer.Start();
         }
 
         static SetupForm Show(SetupForm form)
