@@ -627,7 +627,7 @@ public class SetupForm : Form
                 SetProgress(20);
                 Log("Extracting add-in files...");
                 var assembly = Assembly.GetExecutingAssembly();
-                int ExtractedCount = 0;
+                int extractedCount = 0;
 
                 foreach (var resourceName in EmbeddedDlls)
                 {
@@ -641,7 +641,7 @@ public class SetupForm : Form
                             stream.CopyTo(fileStream);
                         }
                         Log($"  Extracted: {resourceName}");
-                        ExtractedCount++;
+                        extractedCount++;
                     }
                     else
                     {
@@ -650,14 +650,14 @@ public class SetupForm : Form
                     // Progress moves from 20 to 70 as files are extracted. Skipped entries still
                     // advance the loop but not the count. For example, 7 of 15 files extracted
                     // gives 20 + (int)(7/15 × 50) = 20 + 33 = 53.
-                    int progress = 20 + (int)(((double)ExtractedCount / EmbeddedDlls.Length) * 50);
+                    int progress = 20 + (int)(((double)extractedCount / EmbeddedDlls.Length) * 50);
                     SetProgress(progress);
                 }
 
                 // Reached only when none of the listed resources were embedded. It then falls back
                 // to copying every .dll beside the running executable, but only if the main add-in
                 // DLL is there.
-                if (ExtractedCount == 0)
+                if (extractedCount == 0)
                 {
                     Log("WARNING: No DLLs were embedded.",
                         Color.FromArgb(234, 179, 8));
@@ -770,7 +770,7 @@ public class SetupForm : Form
         private async void RunUninstall()
         {
             _isWorking = true;
-            bool Success = false;
+            bool success = false;
 
             try
             {
@@ -844,7 +844,7 @@ public class SetupForm : Form
                 SetProgress(100);
                 Log("");
                 Log("Uninstall complete!", SuccessGreen);
-                Success = true;
+                success = true;
             }
             catch (Exception ex)
             {
@@ -853,7 +853,7 @@ public class SetupForm : Form
             finally
             {
                 _isWorking = false;
-                if (Success)
+                if (success)
                 {
                     await Task.Delay(1000);
                     ShowStep(2);
@@ -925,11 +925,11 @@ public class SetupForm : Form
         private string FindRegAsm()
         {
             // RegAsm.exe in the directory of the current runtime.
-            string runtimeDir = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "RegAsm.exe");
+            string runtimeRegAsm = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "RegAsm.exe");
             // The runtime directory comes first, so the RegAsm matching the running Framework
             // bitness is preferred. The fixed paths are fallbacks, trying the 64-bit Framework
             // before the 32-bit one.
-            if (File.Exists(runtimeDir)) return runtimeDir;
+            if (File.Exists(runtimeRegAsm)) return runtimeRegAsm;
 
             string[] candidates =
             {
