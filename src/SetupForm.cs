@@ -161,7 +161,7 @@ public class SetupForm : Form
                 {
                     Text      = $"  {i + 1}. {steps[i]}",
                     Font      = new Font("Segoe UI", 9.5f),
-                    ForeColor = Color.FromArgb(100, 116, 139),
+                    ForeColor = SubtleGray,
                     Location  = new Point(20, y),
                     AutoSize  = true,
                     Tag       = i,
@@ -213,7 +213,7 @@ public class SetupForm : Form
             _stepTitle = new Label
             {
                 Font      = new Font("Segoe UI", 16f, FontStyle.Bold),
-                ForeColor = Color.FromArgb(15, 23, 42),
+                ForeColor = DarkBg,
                 Location  = new Point(ContentLeft, 28),
                 AutoSize  = true,
             };
@@ -330,7 +330,7 @@ public class SetupForm : Form
                 }
                 else
                 {
-                    _stepLabels[i].ForeColor = Color.FromArgb(100, 116, 139);
+                    _stepLabels[i].ForeColor = SubtleGray;
                     _stepLabels[i].Font = new Font("Segoe UI", 9.5f);
                 }
             }
