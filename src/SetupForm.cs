@@ -650,8 +650,7 @@ public class SetupForm : Form
                     // Progress moves from 20 to 70 as files are extracted. Skipped entries still
                     // advance the loop but not the count. For example, 7 of 15 files extracted
                     // gives 20 + (int)(7/15 × 50) = 20 + 33 = 53.
-                    int progress = 20 + (int)(((double)extractedCount / EmbeddedDlls.Length) * 50);
-                    SetProgress(progress);
+                    SetProgress(20 + (int)((double)extractedCount / EmbeddedDlls.Length * 50));
                 }
 
                 // Reached only when none of the listed resources were embedded. It then falls back
@@ -696,8 +695,7 @@ public class SetupForm : Form
                 // /codebase writes the DLL's file path into the COM registration, so the class
                 // loads from the install folder. RegAsm must therefore run against the final
                 // location, which is why extraction happens first.
-                bool regOk = RunRegAsm("/codebase", mainDll);
-                if (!regOk)
+                if (!RunRegAsm("/codebase", mainDll))
                 {
                     Log("ERROR: COM registration failed.", ErrorRed);
                     return;
@@ -903,14 +901,12 @@ public class SetupForm : Form
         private bool IsSolidWorksRunning()
         {
             // Matches by process name without extension, across all sessions visible to this user.
-            var processes = Process.GetProcessesByName("SLDWORKS");
-            return processes.Length > 0;
+            return Process.GetProcessesByName("SLDWORKS").Length > 0;
         }
 
         private void KillSolidWorks()
         {
-            var processes = Process.GetProcessesByName("SLDWORKS");
-            foreach (var p in processes)
+            foreach (var p in Process.GetProcessesByName("SLDWORKS"))
             {
                 // Failures for individual processes are ignored. Callers re-check with
                 // IsSolidWorksRunning where it matters.
@@ -1095,7 +1091,7 @@ public class SetupForm : Form
 
         private Button CreateButton(string text, bool primary)
         {
-            var btn = new Button
+            return new Button
             {
                 Text      = text,
                 Size      = new Size(100, 34),
@@ -1110,7 +1106,6 @@ public class SetupForm : Form
                     MouseOverBackColor = primary ? BrandBlueHover : Color.FromArgb(248, 250, 252),
                 },
             };
-            return btn;
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
