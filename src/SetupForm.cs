@@ -504,6 +504,20 @@ public class SetupForm : Form
         // Helpers
         // ----------------------------------------------------------------
 
+        /// <summary>Turns the Next button into Retry after failed install or uninstall work.</summary>
+        private void OfferRetry()
+        {
+            _nextButton.Text = "Retry";
+            _nextButton.Enabled = true;
+            // Both handlers are removed before Retry is attached, so repeated failures
+            // never stack up Click handlers. Removing a handler that is not attached does
+            // nothing.
+            _nextButton.Click -= NextButton_Click;
+            _nextButton.Click -= RetryButton_Click;
+            _nextButton.Click += RetryButton_Click;
+            _cancelButton.Visible = true;
+        }
+
         private void SetProgress(int value)
         {
             // Clamps to the bar's 0–100 range, since assigning a value outside it throws.
@@ -747,15 +761,7 @@ public class SetupForm : Form
                 }
                 else
                 {
-                    _nextButton.Text = "Retry";
-                    _nextButton.Enabled = true;
-                    // Both handlers are removed before Retry is attached, so repeated failures
-                    // never stack up Click handlers. Removing a handler that is not attached does
-                    // nothing.
-                    _nextButton.Click -= NextButton_Click;
-                    _nextButton.Click -= RetryButton_Click;
-                    _nextButton.Click += RetryButton_Click;
-                    _cancelButton.Visible = true;
+                    OfferRetry();
                 }
             }
         }
@@ -858,12 +864,7 @@ public class SetupForm : Form
                 }
                 else
                 {
-                    _nextButton.Text = "Retry";
-                    _nextButton.Enabled = true;
-                    _nextButton.Click -= NextButton_Click;
-                    _nextButton.Click -= RetryButton_Click;
-                    _nextButton.Click += RetryButton_Click;
-                    _cancelButton.Visible = true;
+                    OfferRetry();
                 }
             }
         }
